@@ -131,11 +131,11 @@ namespace OBVOTIX
 
             // Prefix matching also excludes every SID that begins with one of these strings, such
             // as S-1-5-80-... per-service SIDs.
-            if (ExcludedSIDPrefixes.Any(Prefix => SID.StartsWith(Prefix))) {
+            if (ExcludedSIDPrefixes.Any(Prefix => SID.StartsWith(Prefix, StringComparison.OrdinalIgnoreCase))) {
                 return true;
             }
 
-            if (SID.EndsWith("_Classes")) {
+            if (SID.EndsWith("_Classes", StringComparison.OrdinalIgnoreCase)) {
                 return true;
             }
             return false;
