@@ -54,6 +54,10 @@ namespace OBVOTIX
                                                           ref TOKEN_PRIVILEGES NewState, uint BufferLength,
                                                           IntPtr PreviousState, IntPtr ReturnLength);
 
+        // CloseHandle releases the process token once its privilege is set
+        [DllImport("kernel32.dll", SetLastError = true)]
+        internal static extern bool CloseHandle(IntPtr hObject);
+
         /// <summary>
         /// Holds only static members, so it is never instantiated.
         /// </summary>

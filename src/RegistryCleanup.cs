@@ -155,7 +155,7 @@ namespace OBVOTIX
 
         /// <summary>
         /// Returns false if the token cannot be opened or the privilege name is unknown. The opened
-        /// token handle is never closed.
+        /// token handle is closed before returning.
         /// </summary>
         public static bool SetPrivilegeEnabled(string PrivilegeName, bool Enable)
         {
@@ -166,14 +166,19 @@ namespace OBVOTIX
                 return false;
 
             if (!NativeMethods.LookupPrivilegeValue(null, PrivilegeName, ref luid))
+            {
+                NativeMethods.CloseHandle(tokenHandle);
                 return false;
+            }
 
             var tp = new NativeMethods.TOKEN_PRIVILEGES();
             tp.PrivilegeCount = 1;
             tp.Luid = luid;
             tp.Attributes = Enable ? NativeMethods.SE_PRIVILEGE_ENABLED : 0;
 
-            return NativeMethods.AdjustTokenPrivileges(tokenHandle, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
+            bool adjusted = NativeMethods.AdjustTokenPrivileges(tokenHandle, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
+            NativeMethods.CloseHandle(tokenHandle);
+            return adjusted;
         }
 
         /// <summary>

@@ -1,12 +1,14 @@
 /*
  * Stand-in for Windows' advapi32.dll, for running the program under Mono on Linux.
- * It holds only the five calls that src/NativeMethods.cs declares. Privileges are
- * always granted. Mono's file-backed registry keeps HKEY_USERS as the folder Users/
+ * It holds the five advapi32 calls that src/NativeMethods.cs declares, and its
+ * kernel32 CloseHandle for the token. Privileges are always granted. Mono's file-backed registry keeps HKEY_USERS as the folder Users/
  * under MONO_REGISTRY_PATH, one lower-cased folder per key; here a hive file is a tar
  * archive of such a key folder, unpacked by RegLoadKey and packed back by RegUnLoadKey.
  * Build: gcc -shared -fPIC -o stubs/libadvapi32.so stubs/advapi32.c
  */
+#define _GNU_SOURCE
 #include <ctype.h>
+#include <dlfcn.h>
 #include <spawn.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -31,6 +33,22 @@ typedef struct { uint32_t PrivilegeCount; LUID Luid; uint32_t Attributes; } TOKE
 /* A hive loaded here: the key folder and the file it was unpacked from. */
 typedef struct Hive { char *dir; char *file; struct Hive *next; } Hive;
 static Hive *hives;
+
+/*
+ * Mono looks up kernel32.dll calls in its own process rather than in a library, so once
+ * loaded this library makes its symbols global, where Mono finds CloseHandle.
+ */
+__attribute__((constructor)) static void make_global(void)
+{
+    Dl_info self;
+    if (dladdr((void *)make_global, &self))
+        dlopen(self.dli_fname, RTLD_NOW | RTLD_GLOBAL | RTLD_NOLOAD);
+}
+
+int CloseHandle(void *handle)
+{
+    return handle == TOKEN_HANDLE;
+}
 
 int OpenProcessToken(void *process, uint32_t access, void **token)
 {
