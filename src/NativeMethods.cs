@@ -54,7 +54,7 @@ namespace OBVOTIX
                                                           ref TOKEN_PRIVILEGES NewState, uint BufferLength,
                                                           IntPtr PreviousState, IntPtr ReturnLength);
 
-        // CloseHandle releases the process token once its privilege is set
+        // CloseHandle releases the process token when we're done with it
         [DllImport("kernel32.dll", SetLastError = true)]
         internal static extern bool CloseHandle(IntPtr hObject);
 

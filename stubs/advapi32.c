@@ -1,8 +1,9 @@
 /*
  * Stand-in for Windows' advapi32.dll, for running the program under Mono on Linux.
- * It holds the five advapi32 calls that src/NativeMethods.cs declares, and its
- * kernel32 CloseHandle for the token. Privileges are always granted. Mono's file-backed registry keeps HKEY_USERS as the folder Users/
- * under MONO_REGISTRY_PATH, one lower-cased folder per key; here a hive file is a tar
+ * It holds the five advapi32 calls that src/NativeMethods.cs declares, and the
+ * kernel32 CloseHandle for the token. Privileges are always granted. Mono's
+ * file-backed registry keeps HKEY_USERS as the folder Users/ under
+ * MONO_REGISTRY_PATH, one lower-cased folder per key; here a hive file is a tar
  * archive of such a key folder, unpacked by RegLoadKey and packed back by RegUnLoadKey.
  * Build: gcc -shared -fPIC -o stubs/libadvapi32.so stubs/advapi32.c
  */
