@@ -1,7 +1,4 @@
 using System;
-using System.Security.Principal;
-using Microsoft.Win32;
-using OBVOTIX;
 using Microsoft.VisualBasic.CompilerServices;
 
 namespace OBVOTIX
