@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Principal;
 using Microsoft.Win32;
-using Microsoft.VisualBasic.CompilerServices;
 
 namespace OBVOTIX
 {
@@ -145,11 +144,8 @@ namespace OBVOTIX
             try {
                 var sidObj = new SecurityIdentifier(SID);
                 return sidObj.Translate(typeof(NTAccount)).Value;
-            } catch (IdentityNotMappedException ex) {
-                ProjectData.SetProjectError((Exception)ex);
-                string result = "Unknown (" + SID + ")";
-                ProjectData.ClearProjectError();
-                return result;
+            } catch (IdentityNotMappedException) {
+                return "Unknown (" + SID + ")";
             }
         }
 
