@@ -205,7 +205,7 @@ namespace OBVOTIX
                         // Mounts the file at HKEY_USERS\<SID>, so the same open-by-SID path works
                         // for loaded and unloaded users. Any nonzero return is a Win32 error code.
                         int loadResult = NativeMethods.RegLoadKey(NativeMethods.HKEY_USERS, profile.SID, profile.NtUserDat);
-                        if (loadResult != 0)
+                        if (loadResult != NativeMethods.ERROR_SUCCESS)
                         {
                             results.Add($"Failed to load hive for {profile}. Error: {loadResult}");
                             continue;
@@ -253,7 +253,7 @@ namespace OBVOTIX
                         // Runs even when the block exits through continue or an exception, so a
                         // loaded hive is not left mounted.
                         int unloadResult = NativeMethods.RegUnLoadKey(NativeMethods.HKEY_USERS, profile.SID);
-                        if (unloadResult != 0)
+                        if (unloadResult != NativeMethods.ERROR_SUCCESS)
                             results.Add($"RegUnLoadKey returned error code {unloadResult}.");
                     }
                 }
