@@ -1,9 +1,7 @@
 using System;
-using Microsoft.VisualBasic.CompilerServices;
 
 namespace OBVOTIX
 {
-    [StandardModule]
     internal sealed class Program
     {
         [STAThread]
