@@ -1,9 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
-using OBVOTIX;
 using Xunit;
 
 namespace OBVOTIX.Tests
@@ -85,7 +85,7 @@ namespace OBVOTIX.Tests
             }
         }
 
-        private static RegistryCleanup.UserProfile Find(System.Collections.Generic.IEnumerable<RegistryCleanup.UserProfile> Profiles, string SID)
+        private static RegistryCleanup.UserProfile Find(IEnumerable<RegistryCleanup.UserProfile> Profiles, string SID)
         {
             return Profiles.Single(p => string.Equals(p.SID, SID, StringComparison.OrdinalIgnoreCase));
         }
